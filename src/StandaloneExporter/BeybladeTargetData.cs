@@ -1,0 +1,9 @@
+using UnityEngine;
+
+namespace BeybladeRevamped
+{
+    public sealed class BeybladeTargetData : MonoBehaviour
+    {
+        public bool isTargeted;
+    }
+}

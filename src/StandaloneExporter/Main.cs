@@ -10,7 +10,6 @@ using System.IO;
 using UnityEngine;
 using UnityEngine.Rendering;
 using Landfall.TABS.AI.Components.Modifiers;
-using TFBGames;
 using Pathfinding;
 
 namespace BeybladeRevamped

@@ -26,8 +26,11 @@ namespace DM
 				content[new(-1, id)] = g;
 				return g;
 			}
-			UnitBlueprint Unit(string name, uint cost, float health) =>
-				m_unitBlueprints[new(-1, m_unitBlueprints.Count + 1)] = new() { forceCost = cost, health = health, Entity = { Name = name, GUID = new(-1, m_unitBlueprints.Count + 1) } };
+			UnitBlueprint Unit(string name, uint cost, float health)
+			{
+				var b = new UnitBlueprint { forceCost = cost, health = health, Entity = { Name = name, GUID = new(-1, m_unitBlueprints.Count + 1) } };
+				return m_unitBlueprints[b.Entity.GUID] = b;
+			}
 			Part<RangeWeapon>(1244415925);
 			Part<RangeWeapon>(356780410).GetComponentInChildren<RangeWeapon>().SoundRef = "Renaissance Attacks/Musket";
 			Part<Collider>(491512277);

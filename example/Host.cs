@@ -43,9 +43,10 @@ public static class Host
 		var target = World.Active.GetExistingManager<TeamSystem>().GetTeamUnits(unit.data.team == Team.Red ? Team.Blue : Team.Red)
 			.Where(u => (u.transform.position - from).magnitude <= weapon.maxRange).OrderBy(u => (u.transform.position - from).sqrMagnitude).FirstOrDefault();
 		var thrown = new List<GameObject>();
-		for (int i = 0; target && i < weapon.numberOfObjects; i++)
+		if (!target) return thrown;
+		var dir = (target.transform.position - from).normalized;
+		for (int i = 0; i < weapon.numberOfObjects; i++)
 		{
-			var dir = (target.transform.position - from).normalized;
 			var top = GameObject.Instantiate(weapon.ObjectToSpawn, null);
 			top.transform.position = from + new Vector3(-dir.z, 0, dir.x) * ((i - (weapon.numberOfObjects - 1) * 0.5f) * 1.5f);
 			top.GetComponent<Rigidbody>().velocity = dir * 10;

@@ -70,7 +70,7 @@ namespace UnityEngine
 
 	public static class ImageConversion
 	{
-		// A PNG is taken at its size; the pixels are not decoded.
+		// Accepts a PNG; the pixels are not decoded and the texture keeps its size.
 		public static bool LoadImage(this Texture2D tex, byte[] data) => data.Length > 24 && data[1] == 'P';
 	}
 

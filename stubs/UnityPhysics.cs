@@ -135,11 +135,12 @@ namespace UnityEngine
 		{
 			var bodies = Engine.Live<Rigidbody>();
 			foreach (var b in bodies) b.Step(Time.fixedDeltaTime);
+			var colliders = bodies.Select(b => b.GetComponentInChildren<Collider>()).ToArray();
 			var now = new HashSet<(Rigidbody, Rigidbody)>();
 			for (int i = 0; i < bodies.Count; i++)
 				for (int j = i + 1; j < bodies.Count; j++)
 				{
-					Collider a = bodies[i].GetComponentInChildren<Collider>(), b = bodies[j].GetComponentInChildren<Collider>();
+					Collider a = colliders[i], b = colliders[j];
 					if (!a || !b || !a.bounds.Intersects(b.bounds)) continue;
 					var pair = (bodies[i], bodies[j]);
 					now.Add(pair);

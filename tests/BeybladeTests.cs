@@ -93,6 +93,23 @@ public class BeybladeTests : IDisposable
 		Assert.Equal(health, ally.data.health);
 	}
 
+	[Fact]
+	public void AGroundedTopJumpsAtATargetWithinReachAndAngle()
+	{
+		var rig = Top(out var enemy).GetComponent<Rigidbody>();
+		GameObject.Destroy(spawned.Last());
+		Run(0.4f);
+		// 0.2 m up, 1.04 m short of the target, 14.6° off it at 2.1 m/s: inside the 15° and the reach of half the speed.
+		bool jumped = false;
+		for (int i = 0; i < 6; i++, jumped |= rig.velocity.y > 0)
+		{
+			rig.transform.position = enemy.transform.position + new Vector3(0, -0.3f, -1.04f);
+			rig.velocity = new Vector3(0.529f, 0, 2.032f);
+			Engine.Frame();
+		}
+		Assert.True(jumped);
+	}
+
 	static void Hold(GameObject a, GameObject b, int frames)
 	{
 		for (; frames > 0; frames--)

@@ -173,7 +173,7 @@ namespace BeybladeRevamped
 
 
 			Vector3 vehocityNowFlat = rig.velocity;
-			vehocityNowFlat.y = myTf.position.y;
+			vehocityNowFlat.y = 0;
 
 			Vector3 inputTarget = target;
 			inputTarget.y = myTf.position.y;

@@ -30,7 +30,7 @@ namespace BeybladeRevamped
 		}
 		private Team targetTeam;
 		private ParticleSystem part;
-		private float repathRate = 0.5f, lastRepath = float.NegativeInfinity, force = 3500, sinceLastJump, sinceLastChange;
+		private float repathRate = 0.5f, lastRepath = float.NegativeInfinity, force = 3500, lastJump, lastChange;
 		private Renderer visualRend;
 		private TrailRenderer trailRend;
 		private TeamHolder teamHolder;
@@ -110,7 +110,7 @@ namespace BeybladeRevamped
 
 		void SetColors(int value)
 		{
-            Color c = new Color();
+            Color c;
 
 			if(value == 1)
 			{
@@ -165,15 +165,15 @@ namespace BeybladeRevamped
 
 		void TryJump(Vector3 target, bool checkDistance, bool checkAngle)
 		{
-			if (IsGrounded() == false || Time.time - sinceLastJump < 0.1f)
+			if (IsGrounded() == false || Time.time - lastJump < 0.1f)
             {
                 return;
             }
-			sinceLastJump = Time.time;
+			lastJump = Time.time;
 
 
-			Vector3 vehocityNowFlat = rig.velocity;
-			vehocityNowFlat.y = 0;
+			Vector3 velocityNowFlat = rig.velocity;
+			velocityNowFlat.y = 0;
 
 			Vector3 inputTarget = target;
 			inputTarget.y = myTf.position.y;
@@ -182,7 +182,7 @@ namespace BeybladeRevamped
 			float calcMag = magnitudeNow / 2;
 
 			var angle = AstarPath.active ? 90 : 15;
-			if (checkAngle && Vector3.Angle(vehocityNowFlat, inputTarget - myTf.position) > angle) return;
+			if (checkAngle && Vector3.Angle(velocityNowFlat, inputTarget - myTf.position) > angle) return;
 
 			if (checkDistance && Extensions.SqrDistance(myTf.position, inputTarget) > calcMag * calcMag) return;
 			
@@ -203,31 +203,31 @@ namespace BeybladeRevamped
         {
 			if (TargetUnit) return;
 
-			var target = World.Active.GetExistingManager<TeamSystem>().GetTeamUnits(targetTeam);
-			if (target == null || target.Count == 0)
+			var enemies = World.Active.GetExistingManager<TeamSystem>().GetTeamUnits(targetTeam);
+			if (enemies == null || enemies.Count == 0)
             {
 				TargetUnit = null;
 				return;
             }
 
-			if(target.Count == 1)
+			if(enemies.Count == 1)
             {
-				TargetUnit = target.FirstOrDefault();
+				TargetUnit = enemies.FirstOrDefault();
             }
 			else
             {
-				var sorted = target.OrderBy(e => 
+				var sorted = enemies.OrderBy(e => 
 				{
 					float dif = 0;
 
-					var height = e.data.mainRig.position;
-					height.y = myTf.position.y;
+					var flatTarget = e.data.mainRig.position;
+					flatTarget.y = myTf.position.y;
 
                     var dadPos = Dad.data.mainRig.position;
 
 					try
 					{
-						var angleDif = Vector3.Angle(rig.velocity, height - myTf.position);
+						var angleDif = Vector3.Angle(rig.velocity, flatTarget - myTf.position);
                         dif += (angleDif * angleDif);
 						dif += Extensions.SqrDistance(myTf.position, e.data.mainRig.position);
 						dif += (e.GetComponent<BeybladeTargetData>()?.isTargeted ?? false) ? 100 : 0;
@@ -251,14 +251,14 @@ namespace BeybladeRevamped
         {
 			if (TargetUnit == null) return;
 
-			if (Time.time - sinceLastChange > 2)
+			if (Time.time - lastChange > 2)
 			{
-				sinceLastChange = Time.time;
+				lastChange = Time.time;
 				TargetUnit = null;
 			}
 			else if (TargetUnit == null || TargetUnit.data.Dead || Vector3.Angle(rig.velocity, TargetUnit.data.mainRig.position - myTf.position) >= 90f)
 			{
-				sinceLastChange = Time.time;
+				lastChange = Time.time;
 				TargetUnit = null;
 			}
         }
@@ -272,10 +272,10 @@ namespace BeybladeRevamped
 
 			if (rig.velocity.sqrMagnitude <= 3 && TargetUnit != null)
 			{
-				var height = TargetUnit.data.mainRig.position;
-				height.y = myTf.position.y;
+				var flatTarget = TargetUnit.data.mainRig.position;
+				flatTarget.y = myTf.position.y;
 
-				if (Extensions.SqrDistance(height, myTf.position) < 1f)
+				if (Extensions.SqrDistance(flatTarget, myTf.position) < 1f)
 				{
 					TryJump(TargetUnit.data.mainRig.position, false, false);
 				}
@@ -320,10 +320,10 @@ namespace BeybladeRevamped
 				{
 					float calcMag = magnitudeNow / 2;
 
-					var height = TargetUnit.data.mainRig.position;
-					height.y = myTf.position.y;
+					var flatTarget = TargetUnit.data.mainRig.position;
+					flatTarget.y = myTf.position.y;
 
-					if (Extensions.SqrDistance(height, myTf.position) <= (calcMag * calcMag) + magnitudeNow*2)
+					if (Extensions.SqrDistance(flatTarget, myTf.position) <= (calcMag * calcMag) + magnitudeNow*2)
 					{
 						NormalPush();
 						return;
@@ -335,9 +335,9 @@ namespace BeybladeRevamped
 						return;
 					}
 
-					Vector3 dirrect = (path.vectorPath[currentWaypoint] - myTf.position).normalized;
+					Vector3 direction = (path.vectorPath[currentWaypoint] - myTf.position).normalized;
 
-					Vector3 flat = dirrect; flat.y = 0;
+					Vector3 flat = direction; flat.y = 0;
 					rig.AddForce(flat * Time.fixedDeltaTime * rig.mass * rig.drag * force);
 
 
@@ -363,7 +363,7 @@ namespace BeybladeRevamped
 
 		void OnPathComplete(Path p)
 		{
-			if (p.error == true) return;
+			if (p.error) return;
 
 			currentWaypoint = 0;
 			path = p;

@@ -133,16 +133,16 @@ namespace BeybladeRevamped
 
 			blueprint.Validate();
 
-			var left = ContentDatabase.Instance().LandfallContentDatabase.GetWeapon(new DatabaseID(-1, 1244415925));
+			var launcher = ContentDatabase.Instance().LandfallContentDatabase.GetWeapon(new DatabaseID(-1, 1244415925));
 			var rifle = ContentDatabase.Instance().LandfallContentDatabase.GetWeapon(new DatabaseID(-1, 356780410));
 
-			left = UnityEngine.Object.Instantiate(left, folder.transform);
-			left.SetHideFlagsChildren();
+			launcher = UnityEngine.Object.Instantiate(launcher, folder.transform);
+			launcher.SetHideFlagsChildren();
 
-			var rangeWeapon = left.GetComponentInChildren<RangeWeapon>();
+			var rangeWeapon = launcher.GetComponentInChildren<RangeWeapon>();
 			rangeWeapon.ObjectToSpawn = go;
 			rangeWeapon.maxRange = 40f;
-			left.GetComponentInChildren<RangeWeapon>().numberOfObjects = 2;
+			rangeWeapon.numberOfObjects = 2;
 			rangeWeapon.delayPerSpawn = 0.25f;
 			rangeWeapon.internalCooldown = 10;
 			rangeWeapon.maxProjectilesPerFrane = 1;
@@ -151,7 +151,7 @@ namespace BeybladeRevamped
 
 			blueprint.Entity.Name = "Beyblade";
 			blueprint.Entity.SetSpriteIcon(Sprite.Create(iconTex, new Rect(0, 0, iconTex.width, iconTex.height), new Vector2(0.5f, 0.5f)));
-			blueprint.RightWeapon = left;
+			blueprint.RightWeapon = launcher;
 			blueprint.forceCost = 1200;
 			blueprint.health = 120;
 			blueprint.LeftWeapon = ContentDatabase.Instance().LandfallContentDatabase.GetWeapon(new DatabaseID(-1, 491512277));
@@ -225,8 +225,8 @@ namespace BeybladeRevamped
 				}
 			};
 			
-			var f = db.GetFaction(new DatabaseID(-1, 874593522));
-			f.Units = f.Units.AddToArray(blueprint).OrderBy(u => u.GetUnitCost(true)).ThenBy(u => u.Name).ToArray();
+			var faction = db.GetFaction(new DatabaseID(-1, 874593522));
+			faction.Units = faction.Units.AddToArray(blueprint).OrderBy(u => u.GetUnitCost(true)).ThenBy(u => u.Name).ToArray();
 			(db.GetType().GetField("m_unitBlueprints", BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic).GetValue(db) as Dictionary<DatabaseID, UnitBlueprint>).Add(blueprint.Entity.GUID, blueprint);
 		}
 	}

@@ -86,7 +86,7 @@ namespace BeybladeRevamped
 
 			rig.interpolation = RigidbodyInterpolation.Interpolate;
 
-			var combat = ContentDatabase.Instance().LandfallContentDatabase.GetCombatMove(new DatabaseID(-1, 2087946668));
+			var combat = db.GetCombatMove(new DatabaseID(-1, 2087946668));
 
             var spark = UnityEngine.Object.Instantiate(combat.GetComponentInChildren<ParticleSystem>().gameObject, go.transform);
 
@@ -133,8 +133,8 @@ namespace BeybladeRevamped
 
 			blueprint.Validate();
 
-			var launcher = ContentDatabase.Instance().LandfallContentDatabase.GetWeapon(new DatabaseID(-1, 1244415925));
-			var rifle = ContentDatabase.Instance().LandfallContentDatabase.GetWeapon(new DatabaseID(-1, 356780410));
+			var launcher = db.GetWeapon(new DatabaseID(-1, 1244415925));
+			var rifle = db.GetWeapon(new DatabaseID(-1, 356780410));
 
 			launcher = UnityEngine.Object.Instantiate(launcher, folder.transform);
 			launcher.SetHideFlagsChildren();
@@ -154,13 +154,13 @@ namespace BeybladeRevamped
 			blueprint.RightWeapon = launcher;
 			blueprint.forceCost = 1200;
 			blueprint.health = 120;
-			blueprint.LeftWeapon = ContentDatabase.Instance().LandfallContentDatabase.GetWeapon(new DatabaseID(-1, 491512277));
+			blueprint.LeftWeapon = db.GetWeapon(new DatabaseID(-1, 491512277));
 			blueprint.RightWeaponData = new PropItemData()
 			{
 				m_colors = new int[] { 1, -1, 0, -1 },
 				m_isTeamColor = new bool[] { true, false, true, false }
 			};
-			blueprint.objectsToSpawnAsChildren = new GameObject[] { ContentDatabase.Instance().LandfallContentDatabase.GetCombatMove(new DatabaseID(-1, 2119110528)) };
+			blueprint.objectsToSpawnAsChildren = new GameObject[] { db.GetCombatMove(new DatabaseID(-1, 2119110528)) };
 			blueprint.m_propData = Array.Empty<PropItemData>();
 			blueprint.MovementComponents = new List<IMovementComponent>()
 			{
@@ -171,14 +171,14 @@ namespace BeybladeRevamped
 			};
 		    blueprint.m_props = new GameObject[]
 			{
-				ContentDatabase.Instance().LandfallContentDatabase.GetCharacterProp(new DatabaseID(-1, 1446101527)), 
-				ContentDatabase.Instance().LandfallContentDatabase.GetCharacterProp(new DatabaseID(-1, 1651764136)), 
-				ContentDatabase.Instance().LandfallContentDatabase.GetCharacterProp(new DatabaseID(-1, 584508917)), 
-				ContentDatabase.Instance().LandfallContentDatabase.GetCharacterProp(new DatabaseID(-1, 8935612)), 
-				ContentDatabase.Instance().LandfallContentDatabase.GetCharacterProp(new DatabaseID(-1, 1728295739)), 
-				ContentDatabase.Instance().LandfallContentDatabase.GetCharacterProp(new DatabaseID(-1, 2071358647)), 
-				ContentDatabase.Instance().LandfallContentDatabase.GetCharacterProp(new DatabaseID(-1, 842150626)), 
-				ContentDatabase.Instance().LandfallContentDatabase.GetCharacterProp(new DatabaseID(-1, 1864924221))
+				db.GetCharacterProp(new DatabaseID(-1, 1446101527)), 
+				db.GetCharacterProp(new DatabaseID(-1, 1651764136)), 
+				db.GetCharacterProp(new DatabaseID(-1, 584508917)), 
+				db.GetCharacterProp(new DatabaseID(-1, 8935612)), 
+				db.GetCharacterProp(new DatabaseID(-1, 1728295739)), 
+				db.GetCharacterProp(new DatabaseID(-1, 2071358647)), 
+				db.GetCharacterProp(new DatabaseID(-1, 842150626)), 
+				db.GetCharacterProp(new DatabaseID(-1, 1864924221))
 			};
 
 			blueprint.m_propData = new PropItemData[]
